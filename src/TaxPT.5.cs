@@ -1,0 +1,170 @@
+using Interop.TaxPT900;
+using System;
+using System.Runtime.CompilerServices;
+using Interop.StdPlatBS900;
+using Interop.ErpBS900;
+using Interop.GcpBE900;
+using Drarotro.Lithium.TaxAuthority.Portugal.Client.Rest.Fluent.Models;
+using Drarotro.Lithium.TaxAuthority.Portugal.Client.Rest.Models;
+using Drarotro.MicroServices.Base;
+using Drarotro.MicroServices.Base.Helpers;
+using Drarotro.MicroServices.Base.Models;
+using Drarotro.MicroServices.Base.Models.Fluent;
+using Drarotro.MicroServices.PayablesReceivables;
+using Drarotro.MicroServices.PayablesReceivables.Models.Fluent;
+using Drarotro.MicroServices.Sales;
+using Drarotro.MicroServices.Sales.Models.Fluent;
+using Interop.TteBE900;
+using System.Linq;
+using Drarotro.MicroServices.Base.Fluent_API;
+using Drarotro.MicroServices.Base.Fluent_API.Models;
+using Interop.StdBE900;
+using BasBETaxasIVA = Interop.BasBE900.BasBETaxasIVA;
+using BasBETabIVA = Interop.BasBE900.BasBETabIVA;
+using Microsoft.CSharp;
+using AccountClientModel = Drarotro.Lithium.TaxAuthority.Portugal.Client.Rest.Models;
+using TransportDocumentType = Drarotro.MicroServices.Base.Models.TransportDocumentType;
+using TransportDocumentTypeEx = Drarotro.Lithium.TaxAuthority.Portugal.Client.Rest.Models.TransportDocumentTypeEx;
+
+namespace Drarotro.TaxCV
+{
+    public partial class TaxPT : ITaxPT, IDisposable
+    {
+        #region NovoComportamento
+
+        #region Métodos privados
+
+        #region Séries
+
+        /// <summary>
+        /// Registers the series with the tax authority and returns an empty string on success or
+        /// the authority's message on rejection. Reports success either by storing the returned
+        /// validation code, or, when the series already exists (code 4001), by copying the stored
+        /// code and resetting tipoComunicacao from the authority's state. Throws when
+        /// ValidaComunicacao refuses the module.
+        /// </summary>
+        private string ComunicaAtivacaoSerie(ref Interop.GcpBE900.GcpBESerieComunicacao objSerieComunicacao, ref EnumTipoComunicacao tipoComunicacao)
+        {
+            var objProxyDRAROTRO = ProxyHelper.ObtemDadosProxyDRAROTRO(BusinessPlatform);
+            string retValue;
+            // The using block disposes the shared TaxAuthorityPortugal manager when the method
+            // ends, including when it throws.
+            using (TaxAuthorityPortugalManager mgr = TaxAuthorityPortugal)
+            {
+                mgr.Platform = this.Platform;
+                mgr.ProxyServer = objProxyDRAROTRO.ServidorProxy;
+                mgr.ProxyPort = objProxyDRAROTRO.PortoProxy;
+                mgr.ProxyUserDomain = objProxyDRAROTRO.DominioProxy;
+                mgr.ProxyUserName = objProxyDRAROTRO.UtilizadorProxy;
+                mgr.ProxyUserPassword = objProxyDRAROTRO.PasswordProxy;
+                var objSeries = new Drarotro.Lithium.TaxAuthority.Portugal.Client.Rest.Models.RegisterSeriesRequest();
+                var tipoDocumento = DaTipoDocumentoSerie(objSerieComunicacao.Modulo, objSerieComunicacao.Documento);
+                // Enum.Parse throws if DaTipoDocumentoSerie returns a name not defined in
+                // SeriesDocumentType.
+                objSeries.DocumentType = (Drarotro.Lithium.TaxAuthority.Portugal.Client.Rest.Models.SeriesDocumentType)Enum.Parse(typeof(Drarotro.Lithium.TaxAuthority.Portugal.Client.Rest.Models.SeriesDocumentType), tipoDocumento);
+                objSeries.Id = DaIdSerie(objSerieComunicacao.Documento, objSerieComunicacao.Serie);
+                // Must follow the DocumentType assignment, since the class is derived from it.
+                objSeries.DocumentClass = DaClasseDocumentoSerie(objSeries.DocumentType);
+                var dadosSerie = BusinessPlatform.Comercial.Series.DaValorAtributos(objSerieComunicacao.Modulo, objSerieComunicacao.Documento, objSerieComunicacao.Serie, "DataInicial", "Numerador", "Origem");
+                dynamic startDate = BusinessPlatform.DSO.Plat.Utils.FData(dadosSerie["DataInicial"].Valor);
+                dynamic startNumber = BusinessPlatform.DSO.Plat.Utils.FLng(dadosSerie["Numerador"].Valor);
+                dynamic typeDate = BusinessPlatform.DSO.Plat.Utils.FLng(dadosSerie["Origem"].Valor);
+                // A start date in the past is moved to the current moment. A start date already in
+                // the future is kept.
+                objSeries.StartDate = startDate < DateTime.Now ? DateTime.Now : startDate;
+                // A numerator of 0 is sent as 1, so a series with numerator 0 starts at 1 and one
+                // with 57 starts at 57.
+                objSeries.StartNumber = BusinessPlatform.DSO.Plat.Utils.FLng(startNumber == 0 ? 1 : startNumber);
+                // Origin 0 maps to Manual, and 2 or 3 to SelfBilling. Any other origin leaves Type
+                // at its default value.
+                switch (typeDate)
+                {
+                    case 0:
+                        objSeries.Type = Drarotro.Lithium.TaxAuthority.Portugal.Client.Rest.Models.SeriesType.Manual;
+                        break;
+                    case 2:
+                    case 3:
+                        objSeries.Type = Drarotro.Lithium.TaxAuthority.Portugal.Client.Rest.Models.SeriesType.SelfBilling;
+                        break;
+                }
+                objSeries.CertificationNumber = BusinessPlatform.Comercial.SaftExportacoes.DaIDCertificadoActual();
+                SetManagerCredentialsSeries(mgr);
+                string retorno = string.Empty;
+                if (ValidaComunicacao(objSerieComunicacao.Modulo, ref retorno))
+                {
+                    // Blocks synchronously on the async call. ConfigureAwait(false) keeps the
+                    // continuation off the caller's synchronization context.
+                    var createSeriesTask = mgr.RegisterSeriesAsync(objSeries).ConfigureAwait(false).GetAwaiter();
+                    var createSeriesResponse = createSeriesTask.GetResult();
+                    // The communication date is stamped after every send, whether the authority
+                    // accepts or rejects it.
+                    objSerieComunicacao.Data = DateTime.Now;
+                    // Success is any result state with return code "0", even if other states carry
+                    // errors.
+                    if (!createSeriesResponse.Result.ResultStates.Any(x => x.ReturnCode.Equals("0")))
+                    {
+                        // Code 4001 is handled by reading the series already stored by the
+                        // authority instead of failing.
+                        if (createSeriesResponse.Result.ResultStates.Any(x => x.ReturnCode.Equals("4001")))
+                        {
+                            var createSearchSeriesResponse = DaDadosSerieAT(objSerieComunicacao, false);
+
+                            if (createSearchSeriesResponse.ResultStates.Any(x => x.ReturnCode.Equals("0")))
+                            {
+                                // Only the first entry of SeriesList is read. The search is
+                                // assumed to return the one matching series.
+                                if (createSearchSeriesResponse.SeriesList[0].State == Drarotro.Lithium.TaxAuthority.Portugal.Client.Rest.Models.SeriesState.Approved)
+                                {
+                                    objSerieComunicacao.CodigoAT = createSearchSeriesResponse.SeriesList[0].ValidationCode;
+                                    tipoComunicacao = EnumTipoComunicacao.Ativacao;
+                                }
+                                else if (createSearchSeriesResponse.SeriesList[0].State == Drarotro.Lithium.TaxAuthority.Portugal.Client.Rest.Models.SeriesState.ToCancel)
+                                {
+                                    objSerieComunicacao.CodigoAT = createSearchSeriesResponse.SeriesList[0].ValidationCode;
+                                    tipoComunicacao = EnumTipoComunicacao.Anulacao;
+                                }
+                                else if (createSearchSeriesResponse.SeriesList[0].State == Drarotro.Lithium.TaxAuthority.Portugal.Client.Rest.Models.SeriesState.ToClose)
+                                {
+                                    objSerieComunicacao.CodigoAT = createSearchSeriesResponse.SeriesList[0].ValidationCode;
+                                    tipoComunicacao = EnumTipoComunicacao.Finalizacao;
+                                }
+                                // In any other state the code and tipoComunicacao are left
+                                // unchanged, but the call still returns success.
+                                retorno = "";
+                            }
+                            else
+                            {
+                                // The message is built from the original registration states, not
+                                // from the failed search.
+                                objSerieComunicacao.Resposta = ValidaRespostaMSSeries(createSeriesResponse.Result.ResultStates);
+                                retorno = objSerieComunicacao.Resposta;
+                            }
+                        }
+                        else
+                        {
+                            objSerieComunicacao.Resposta = ValidaRespostaMSSeries(createSeriesResponse.Result.ResultStates);
+                            retorno = objSerieComunicacao.Resposta;
+                        }
+                    }
+                    else
+                    {
+
+                        objSerieComunicacao.CodigoAT = createSeriesResponse.Result.Series.ValidationCode;
+                        // Stores the start number actually sent, which may be the substituted 1 or
+                        // a value that differs from the local numerator.
+                        objSerieComunicacao.NumeradorInicial = objSeries.StartNumber;
+                        retorno = "";
+                    }
+                    return retorno;
+                }
+                throw new Exception($"_BasBSTransacoesSeries.ComunicaAtivacaoSerie {retorno}");
+            }
+        }
+
+        #endregion
+
+        #endregion
+
+        #endregion
+    }
+}
