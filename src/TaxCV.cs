@@ -39,6 +39,10 @@ namespace Drarotro.TaxCV
         // Plataforma Base
         public Interop.StdPlatBS900.StdPlatBS Platform { get; set; }
 
+        private TaxAuthorityCapeVerdeManager m_objCertificacaoSoftwareCV_Base;
+        private Drarotro.MicroServices.Sales.TaxAuthorityCapeVerde m_objCertificacaoSoftwareCV_Vendas;
+        private Drarotro.MicroServices.PayablesReceivables.TaxAuthorityCapeVerde m_objCertificacaoSoftwareCV_PayablesReceivables;
+
         // CV Tax Autority Client Secret
         public string CVTaxAutority_ClientSecret { get; set; }
 

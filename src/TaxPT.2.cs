@@ -2,19 +2,13 @@ namespace Drarotro.TaxCV
 {
     using Drarotro.Lithium.TaxAuthority.Portugal.Client.Rest.Models;
     using Drarotro.MicroServices.Base;
-    using Drarotro.MicroServices.Base.Exceptions;
     using Drarotro.MicroServices.Base.Helpers;
-    using Drarotro.MicroServices.PayablesReceivables.Common;
-    using Drarotro.MicroServices.Sales.Common;
-    using Drarotro.TaxCV.Helpers;
     using System;
     using System.Linq;
     using System.Net.Http;
     using System.Net.Security;
     using System.Security.Cryptography.X509Certificates;
     using Interop.GcpBE900;
-    using static Drarotro.MicroServices.Base.Core.DictionaryToListExtensions;
-    using static Drarotro.MicroServices.Sales.Functions.SalesFunctions;
 
     public partial class TaxPT : ITaxPT, IDisposable
     {
@@ -90,8 +84,8 @@ namespace Drarotro.TaxCV
 
                 var request = new GetSeriesRequest
                 {
-                    DocumentType = (SeriesDocumentType)Enum.Parse(typeof(SeriesDocumentType), DaTipoDocumentoSerie((ModuleType)objSerieComunicacao.Modulo, (TipoDoc)objSerieComunicacao.Documento)),
-                    Id = DaIdSerie((TipoDoc)objSerieComunicacao.Documento, objSerieComunicacao.Serie)
+                    DocumentType = (SeriesDocumentType)Enum.Parse(typeof(SeriesDocumentType), DaTipoDocumentoSerie(objSerieComunicacao.Modulo, objSerieComunicacao.Documento)),
+                    Id = DaIdSerie(objSerieComunicacao.Documento, objSerieComunicacao.Serie)
                 };
 
                 // The document class depends on the parsed document type, so it can only be set
@@ -111,7 +105,7 @@ namespace Drarotro.TaxCV
 
                 // If communication for the module does not validate, the request is never sent and
                 // the reason is thrown as an exception.
-                if (ValidaComunicacao((ModuleType)objSerieComunicacao.Modulo, out erro))
+                if (ValidaComunicacao(objSerieComunicacao.Modulo, ref erro))
                 {
                     // The async call is waited on synchronously; ConfigureAwait(false) keeps its
                     // continuation off the caller's context.

@@ -48,7 +48,7 @@ namespace Drarotro.TaxCV
                     }
 
                     if (comunicacaoManual && 0 !=
-                        BusinessPlatform.DSO.Plat.Utils.FLng(camposSerie["EstadoComunicacao"]))
+                        BusinessPlatform.DSO.Plat.Utils.FLng(camposSerie["EstadoComunicacao"].Valor))
                     {
                         // An already reported series may only be reported again manually when it
                         // was flagged as manual and nothing has been issued since, i.e. Numerador

@@ -222,7 +222,7 @@ namespace Drarotro.TaxCV
 
                     string mensagem = string.Empty;
 
-                    if (this.ValidaComunicacao(objSerieComunicacao.Modulo, out mensagem))
+                    if (this.ValidaComunicacao(objSerieComunicacao.Modulo, ref mensagem))
                     {
                         // Waits synchronously for the asynchronous call; ConfigureAwait(false)
                         // keeps the continuation off the calling context.

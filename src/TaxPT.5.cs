@@ -1,30 +1,18 @@
-using Interop.TaxPT900;
 using System;
 using System.Runtime.CompilerServices;
 using Interop.StdPlatBS900;
 using Interop.ErpBS900;
 using Interop.GcpBE900;
-using Drarotro.Lithium.TaxAuthority.Portugal.Client.Rest.Fluent.Models;
 using Drarotro.Lithium.TaxAuthority.Portugal.Client.Rest.Models;
 using Drarotro.MicroServices.Base;
 using Drarotro.MicroServices.Base.Helpers;
-using Drarotro.MicroServices.Base.Models;
-using Drarotro.MicroServices.Base.Models.Fluent;
 using Drarotro.MicroServices.PayablesReceivables;
-using Drarotro.MicroServices.PayablesReceivables.Models.Fluent;
 using Drarotro.MicroServices.Sales;
-using Drarotro.MicroServices.Sales.Models.Fluent;
 using Interop.TteBE900;
 using System.Linq;
-using Drarotro.MicroServices.Base.Fluent_API;
-using Drarotro.MicroServices.Base.Fluent_API.Models;
 using Interop.StdBE900;
-using BasBETaxasIVA = Interop.BasBE900.BasBETaxasIVA;
-using BasBETabIVA = Interop.BasBE900.BasBETabIVA;
 using Microsoft.CSharp;
 using AccountClientModel = Drarotro.Lithium.TaxAuthority.Portugal.Client.Rest.Models;
-using TransportDocumentType = Drarotro.MicroServices.Base.Models.TransportDocumentType;
-using TransportDocumentTypeEx = Drarotro.Lithium.TaxAuthority.Portugal.Client.Rest.Models.TransportDocumentTypeEx;
 
 namespace Drarotro.TaxCV
 {

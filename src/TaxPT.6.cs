@@ -24,18 +24,18 @@ namespace Drarotro.TaxCV
             using (TaxAuthorityPortugalManager taxAuthorityPortugal = TaxAuthorityPortugal)
             {
                 taxAuthorityPortugal.Platform = Platform;
-                taxAuthorityPortugal.ProxyServer = proxyCredentials.get_ServidorProxy();
-                taxAuthorityPortugal.ProxyPort = proxyCredentials.get_PortoProxy();
-                taxAuthorityPortugal.ProxyUserDomain = proxyCredentials.get_DominioProxy();
-                taxAuthorityPortugal.ProxyUserName = proxyCredentials.get_UtilizadorProxy();
-                taxAuthorityPortugal.ProxyUserPassword = proxyCredentials.get_PasswordProxy();
+                taxAuthorityPortugal.ProxyServer = proxyCredentials.ServidorProxy;
+                taxAuthorityPortugal.ProxyPort = proxyCredentials.PortoProxy;
+                taxAuthorityPortugal.ProxyUserDomain = proxyCredentials.DominioProxy;
+                taxAuthorityPortugal.ProxyUserName = proxyCredentials.UtilizadorProxy;
+                taxAuthorityPortugal.ProxyUserPassword = proxyCredentials.PasswordProxy;
 
                 // Obter objeto para comunicar Série
                 var request = new DisableSeriesRequest
                 {
                     DocumentType = (SeriesDocumentType) Enum.Parse(typeof(SeriesDocumentType),
-                        DaTipoDocumentoSerie(objSerieComunicacao.get_Modulo(), objSerieComunicacao.get_Documento())),
-                    Id = DaIdSerie(objSerieComunicacao.get_Documento(), objSerieComunicacao.get_Serie())
+                        DaTipoDocumentoSerie(objSerieComunicacao.Modulo, objSerieComunicacao.Documento)),
+                    Id = DaIdSerie(objSerieComunicacao.Documento, objSerieComunicacao.Serie)
                 };
                 // The class depends on the parsed DocumentType, so it can only be set after the
                 // initializer has run.
@@ -43,7 +43,7 @@ namespace Drarotro.TaxCV
 
                 // Obter informação do documento em causa
                 object[] campos = new object[] { "Numerador", "CodigoFiscal" };
-                StdBECampos atributos = BusinessPlatform.Comercial.Series.DaValorAtributos(objSerieComunicacao.get_Modulo(), objSerieComunicacao.get_Documento(), objSerieComunicacao.get_Serie(), ref campos);
+                StdBECampos atributos = BusinessPlatform.Comercial.Series.DaValorAtributos(objSerieComunicacao.Modulo, objSerieComunicacao.Documento, objSerieComunicacao.Serie, ref campos);
                 int ultNumero = BusinessPlatform.DSO.Plat.Utils.FLng(atributos.get_Item("Numerador").Valor);
                 string codigoVal = BusinessPlatform.DSO.Plat.Utils.FStr(atributos.get_Item("CodigoFiscal").Valor);
 
@@ -59,7 +59,7 @@ namespace Drarotro.TaxCV
                 string erro = string.Empty;
                 // ValidaComunicacao must pass before anything is sent; otherwise the request is
                 // abandoned and its error is thrown.
-                if (ValidaComunicacao(objSerieComunicacao.get_Modulo(), ref erro))
+                if (ValidaComunicacao(objSerieComunicacao.Modulo, ref erro))
                 {
                     // The asynchronous call is blocked on synchronously; ConfigureAwait(false)
                     // keeps the continuation off the captured context.
@@ -67,20 +67,20 @@ namespace Drarotro.TaxCV
 
                     // The communication date is set once a reply arrives, before its states are
                     // inspected, so it is recorded for both accepted and rejected replies.
-                    objSerieComunicacao.set_Data(DateTime.Now);
+                    objSerieComunicacao.Data = DateTime.Now;
 
                     // ResultStates containing "0" means the series was disabled; anything else is
                     // treated as a rejection and turned into a message, with an empty string
                     // meaning success for the caller.
-                    if (!resultado.Result.ResultStates.Any(x => x.Equals("0")))
+                    if (!resultado.Result.ResultStates.Any(x => x.ReturnCode.Equals("0")))
                     {
                         // Detetar se existem erros relacionados com a Desativação da série
-                        if (resultado.Result.ResultStates.Any(x => x.Equals("33")))
+                        if (resultado.Result.ResultStates.Any(x => x.ReturnCode.Equals("33")))
                         {
                             var resultSeries = DaDadosSerieAT(objSerieComunicacao, true);
                             // Only the first entry of SeriesList is read, so the query is expected
                             // to return the single series identified by the request Id.
-                            if (resultSeries.ResultStates.Any(x => x.Equals("0")) &&
+                            if (resultSeries.ResultStates.Any(x => x.ReturnCode.Equals("0")) &&
                                 (resultSeries.SeriesList[0].State == SeriesState.Finalized || resultSeries.SeriesList[0].State == SeriesState.Annulled))
                             {
                                 if (resultSeries.SeriesList[0].State == SeriesState.Finalized)
@@ -94,28 +94,28 @@ namespace Drarotro.TaxCV
 
                                 // An empty answer signals success; tipoComunicacao tells the
                                 // caller whether the series ended up finalized or annulled.
-                                objSerieComunicacao.set_Resposta("");
+                                objSerieComunicacao.Resposta = "";
                             }
                             else
                             {
-                                objSerieComunicacao.set_Resposta(ValidaRespostaMSSeries(resultado.Result.ResultStates));
+                                objSerieComunicacao.Resposta = ValidaRespostaMSSeries(resultado.Result.ResultStates);
                             }
 
-                            return objSerieComunicacao.get_Resposta();
+                            return objSerieComunicacao.Resposta;
                         }
                         else if (resultado.Result.ResultStates.Any(x => x.ReturnCode.Equals("4005")))
                         {
                             tipoComunicacao = EnumTipoComunicacao.Finalizacao;
-                            objSerieComunicacao.set_Resposta("");
-                            return objSerieComunicacao.get_Resposta();
+                            objSerieComunicacao.Resposta = "";
+                            return objSerieComunicacao.Resposta;
                         }
                         else
                         {
-                            objSerieComunicacao.set_Resposta(ValidaRespostaMSSeries(resultado.Result.ResultStates));
+                            objSerieComunicacao.Resposta = ValidaRespostaMSSeries(resultado.Result.ResultStates);
                             // The success text from ValidaRespostaMSSeries is cleared so the
                             // caller sees the same empty answer as on any other success.
-                            objSerieComunicacao.set_Resposta(objSerieComunicacao.get_Resposta() == "Série finalizada com sucesso." ? "" : objSerieComunicacao.get_Resposta());
-                            return objSerieComunicacao.get_Resposta();
+                            objSerieComunicacao.Resposta = objSerieComunicacao.Resposta == "Série finalizada com sucesso." ? "" : objSerieComunicacao.Resposta;
+                            return objSerieComunicacao.Resposta;
                         }
 
                     }
@@ -123,7 +123,7 @@ namespace Drarotro.TaxCV
                     {
                         // On success the validation code returned by the authority replaces the
                         // one stored in the series.
-                        objSerieComunicacao.set_CodigoAT(resultado.Result.Series.ValidationCode);
+                        objSerieComunicacao.CodigoAT = resultado.Result.Series.ValidationCode;
                         return "";
                     }
                 }

@@ -5,7 +5,6 @@ using System.Runtime.InteropServices;
 using System.Text;
 using Interop.ErpBS900;
 using Interop.StdBE900;
-using Interop.StdDS900;
 using Interop.StdPlatBS900;
 using Drarotro.MicroServices.Base;
 using Drarotro.MicroServices.PayablesReceivables;
