@@ -58,7 +58,7 @@ namespace Interop.ErpBS900
             return Db.Query($"SELECT * FROM {procedimento}({string.Join(", ", nomes)})", parametros?.Select(c => (object)c.Valor).ToArray() ?? new object[0]);
         }
 
-        internal static string TabelaSeries(string modulo) => modulo == "V" ? "SeriesVendas" : modulo == "C" ? "SeriesCompras" : modulo == "M" ? "SeriesCCT" : throw new ArgumentException("Módulo " + modulo);
+        internal static string TabelaSeries(string modulo) => modulo == "V" ? "SeriesVendas" : modulo == "C" ? "SeriesCompras" : modulo == "M" ? "SeriesCCT" : null;
     }
 
     public class ErpBSContexto
@@ -278,7 +278,9 @@ namespace Interop.ErpBS900
 
         private TabelaBS Tabela(string modulo) => new TabelaBS(erp, ErpBS.TabelaSeries(modulo), "TipoDoc", "Serie");
 
-        public StdBECampos DaValorAtributos(string modulo, string tipoDoc, string serie, params object[] atributos) => Tabela(modulo).Atributos(new object[] { tipoDoc, serie }, atributos);
+        /// <summary>Null for a series that doesn't exist, as for one of a module without series here.</summary>
+        public StdBECampos DaValorAtributos(string modulo, string tipoDoc, string serie, params object[] atributos) =>
+            ErpBS.TabelaSeries(modulo) == null ? null : Tabela(modulo).Atributos(new object[] { tipoDoc, serie }, atributos);
 
         public StdBECampos DaValorAtributos(string modulo, string tipoDoc, string serie, ref object[] atributos) => DaValorAtributos(modulo, tipoDoc, serie, atributos);
 
