@@ -75,7 +75,7 @@ static class Program
     {
         Console.WriteLine("Uso: COMPANY MEMBER [ARGS...]   (database from TAXCV_DB, Cape Verde client secret from TAXCV_CV_SECRET)");
         Console.WriteLine("MEMBER is one of TaxPT's or TaxCV's members whose arguments are all scalar:");
-        foreach (var metodo in typeof(ITaxPT).GetMethods().Concat(typeof(ITaxCV).GetMethods()).Where(m => Escalar(m) && !m.Name.StartsWith("set_")))
+        foreach (var metodo in typeof(ITaxPT).GetMethods().Concat(typeof(ITaxCV).GetMethods()).Where(m => Escalar(m) && !m.Name.StartsWith("set_") && !(m.IsSpecialName && Type.GetTypeCode(m.ReturnType) == TypeCode.Object)))
             Console.WriteLine($"  {metodo.Name.Replace("get_", "")}({string.Join(", ", metodo.GetParameters().Select(p => $"{p.ParameterType.Name.TrimEnd('&')} {p.Name}"))})");
         return 2;
     }
