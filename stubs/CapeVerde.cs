@@ -49,8 +49,7 @@ namespace Drarotro.MicroServices.Base
         /// <summary>The taxpayer of the token every call carries; an unknown token is refused.</summary>
         protected string Autentica()
         {
-            CheckTokens();
-            return Contribuinte() ?? throw new Exception("Autoridade Tributária de Cabo Verde: token desconhecido (client secret inválido).");
+            return Contribuinte() ?? (CheckTokens() ? Contribuinte() : null) ?? throw new Exception("Autoridade Tributária de Cabo Verde: token desconhecido (client secret inválido).");
         }
 
         protected string Regista(string id, string tipo, string serie, int numero, XElement xml, bool reenvio)
