@@ -30,7 +30,7 @@ namespace Drarotro.TaxCV
         /// GetSet de utilização do modo ClientSecret na comunicação com o
         /// serviço de Validação e Certificação de Faturação de Cabo Verde
         /// </summary>      
-        [System.Runtime.InteropServices.DispId((int)(25))]
+        [System.Runtime.InteropServices.DispId((int)(26))]
         string CVTaxAutority_ClientSecret { get; set; }
 
         /// <summary>
@@ -184,7 +184,7 @@ namespace Drarotro.TaxCV
         /// <summary>
         /// Obtém o nome fiscal de um contribuinte
         /// </summary>
-        [System.Runtime.InteropServices.DispId((int)(24))]
+        [System.Runtime.InteropServices.DispId((int)(27))]
         string DaNomeFiscal(int taxId, string name = "", string type = "");
     }
 }

@@ -1,4 +1,7 @@
 using System;
+using System.Linq;
+using System.Reflection;
+using System.Runtime.InteropServices;
 using Drarotro.TaxCV.Properties;
 using Interop.GcpBE900;
 using Xunit;
@@ -207,6 +210,9 @@ namespace Drarotro.TaxCV.Tests
         {
             Assert.Equal("Maria Lopes", empresa.TaxCV().DaNomeFiscal(200000002));
             Assert.Throws<Exception>(() => empresa.TaxCV().DaNomeFiscal(111111111));
+            // A late-bound host calls each member by its DispId.
+            var ids = typeof(ITaxCV).GetMembers().Select(m => m.GetCustomAttribute<DispIdAttribute>()?.Value).Where(id => id != null).ToList();
+            Assert.Equal(ids.Count, ids.Distinct().Count());
         }
 
         [Fact]
