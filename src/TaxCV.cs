@@ -253,7 +253,7 @@ namespace Drarotro.TaxCV
                         // The "REENVIO|" marker is removed before the reason goes to the service.
                         // Validation is given the raw reason so it can skip the fiscal-reason
                         // checks for resends.
-                        motivo = motivo.Replace("REENVIO|", "");
+                        motivo = motivo?.Replace("REENVIO|", "");
                         return CertificacaoSoftwareCV_Vendas.CancelDocument(ID, motivo, observacoes, ref strAvisos);
                     }
                     throw new Exception(string.Format("VndBSVendas.CancelarDocumentoATCaboVerde {0}", strTmp));
@@ -397,9 +397,7 @@ namespace Drarotro.TaxCV
                         }
                     }
 
-                    // A null reason throws here whenever the type-4 / transport branch is reached,
-                    // because Replace is called on it without a null check.
-                    motivoEmissao = motivoEmissao.Replace("REENVIO|", "");
+                    motivoEmissao = motivoEmissao?.Replace("REENVIO|", "");
                     // The fiscal document designation on the document type is mandatory, whatever
                     // the reason.
                     if (string.IsNullOrEmpty(saftTipoDocumento))
@@ -854,7 +852,7 @@ namespace Drarotro.TaxCV
                     {
                         // "-99" and resend reasons skip the fiscal-reason check; unlike sales,
                         // only an empty description is refused here, with no minimum length.
-                        if (motivoAnulacao != "-99" && !motivoAnulacao.Contains("REENVIO|"))
+                        if (motivoAnulacao != null && motivoAnulacao != "-99" && !motivoAnulacao.Contains("REENVIO|"))
                         {
                             motivoAnulacao = motivoAnulacao.Replace("REENVIO|", "");
                             if (!string.IsNullOrEmpty(motivoAnulacao))
