@@ -109,13 +109,15 @@ namespace Drarotro.TaxCV
                     EnumTipoPlataforma EnumTipoPla = BusinessPlatform.Contexto.TipoPlataforma;
 
                     // Abrir a plataforma
-                    m_Platform = new StdPlatBS();
+                    StdPlatBS objPlataforma = new StdPlatBS();
                     string CodEmpresaTrabalho = BusinessPlatform.Contexto.CodEmp;
                     string tmpParamAdiccionais = "";
                     // Opens the platform for the company of the current business context, using
                     // the same user, instance and platform type, so both work against the same
-                    // company.
-                    m_Platform.AbrePlataformaEmpresa(CodEmpresaTrabalho, AuxStdBETransaccao, AuxStdBSConfApl, EnumTipoPla, tmpParamAdiccionais);
+                    // company. It is kept only once open, so a failed opening is tried again on the
+                    // next read.
+                    objPlataforma.AbrePlataformaEmpresa(CodEmpresaTrabalho, AuxStdBETransaccao, AuxStdBSConfApl, EnumTipoPla, tmpParamAdiccionais);
+                    m_Platform = objPlataforma;
 
                     // Keeps the communication manager on the newly opened platform; reading
                     // TaxAuthorityPortugal here may create the manager first.
@@ -145,12 +147,12 @@ namespace Drarotro.TaxCV
             {
                 try
                 {
-                    // The value is computed once and cached; afterwards the manager is not updated
-                    // again.
+                    // The value is cached once the manager has it; afterwards the manager is not
+                    // updated again.
                     if (!_SeriesServiceAvailable.HasValue)
                     {
+                        TaxAuthorityPortugal.SeriesServiceAvailable = true;
                         _SeriesServiceAvailable = true;
-                        TaxAuthorityPortugal.SeriesServiceAvailable = _SeriesServiceAvailable.Value;
                     }
 
                     return _SeriesServiceAvailable.Value;

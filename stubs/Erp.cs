@@ -372,8 +372,13 @@ namespace Interop.StdPlatBS900
     {
         public string Empresa { get; private set; }
 
+        /// <summary>
+        /// Opens the platform on a company of the register (Empresas); any other fails, as the host's does.
+        /// </summary>
         public void AbrePlataformaEmpresa(string empresa, StdBETransaccao transaccao, StdBSConfApl configuracao, EnumTipoPlataforma tipoPlataforma, string parametrosAdicionais)
         {
+            if (new Interop.ErpBS900.Db(Environment.GetEnvironmentVariable("TAXCV_DB")).Query("SELECT 1 FROM Empresas WHERE Codigo = $1", empresa).Vazia())
+                throw new Exception($"A empresa {empresa} não existe.");
             Empresa = empresa;
         }
     }

@@ -43,6 +43,10 @@ namespace Drarotro.TaxCV.Tests
         public void Platform_IsOpenedOnFirstReadForTheContextCompany()
         {
             var taxPT = empresa.TaxPT();
+            // A platform that fails to open is not kept: the next read opens it.
+            empresa.Sql("UPDATE Empresas SET Codigo = Codigo || '-' WHERE Codigo = $1", empresa.Codigo);
+            Assert.ThrowsAny<Exception>(() => taxPT.Platform);
+            empresa.Sql("UPDATE Empresas SET Codigo = $1 WHERE Codigo = $1 || '-'", empresa.Codigo);
             Assert.Equal(empresa.Codigo, taxPT.Platform.Empresa);
             Assert.Same(taxPT.Platform, taxPT.TaxAuthorityPortugal.Platform);
         }
@@ -80,6 +84,11 @@ namespace Drarotro.TaxCV.Tests
             Assert.Equal(1, Campo("EstadoComunicacao"));
             Assert.Equal("QWRT2345", Campo("CodigoFiscal"));
             Assert.Equal(true, Campo("ComunicacaoManual"));
+
+            // A series already reported is reported again manually only while nothing was issued since.
+            Assert.Null(empresa.TaxPT().ComunicaAtivacaoSeriesAT(Serie(codigo: "QWRT2345"), true)[0].Resposta);
+            empresa.Sql("UPDATE SeriesVendas SET Numerador = 1");
+            Assert.Contains(Resources.RES_SerieComunicadaComDocumentosEmitidos, empresa.TaxPT().ComunicaAtivacaoSeriesAT(Serie(codigo: "QWRT2345"), true)[0].Resposta);
         }
 
         [Fact]
