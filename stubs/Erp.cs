@@ -33,11 +33,8 @@ namespace Interop.ErpBS900
         /// </summary>
         public void AbreEmpresaTrabalho(EnumTipoPlataforma tipoPlataforma, string empresa, string utilizador, string password)
         {
-            var baseDados = Environment.GetEnvironmentVariable("TAXCV_DB") ?? throw new InvalidOperationException("TAXCV_DB is not set");
-            Db = new Db(new NpgsqlConnectionStringBuilder(baseDados) { SearchPath = empresa.ToLowerInvariant() + ",public" }.ConnectionString);
-            var linha = Db.Query("SELECT LocalizacaoSede, MoedaBase FROM Empresas WHERE Codigo = $1", empresa);
-            if (linha.Vazia())
-                throw new Exception($"A empresa {empresa} não existe.");
+            var linha = DaEmpresa(empresa);
+            Db = new Db(new NpgsqlConnectionStringBuilder(BaseDados) { SearchPath = empresa.ToLowerInvariant() + ",public" }.ConnectionString);
             Contexto = new ErpBSContexto
             {
                 Instancia = "DEFAULT", CodEmp = empresa, UtilizadorActual = utilizador, PasswordUtilizadorActual = password,
@@ -46,6 +43,19 @@ namespace Interop.ErpBS900
             DSO = new ErpDSO { Plat = new StdBSPlat(this) };
             Comercial = new ErpComercial(this);
             TransaccoesElectronicas = new ErpTransaccoesElectronicas { ParamsAT = new ParamsAT(this) };
+        }
+
+        private static string BaseDados => Environment.GetEnvironmentVariable("TAXCV_DB") ?? throw new InvalidOperationException("TAXCV_DB is not set");
+
+        /// <summary>
+        /// The company's row in the register (Empresas); a company not there fails, as the host's does.
+        /// </summary>
+        internal static StdBELista DaEmpresa(string empresa)
+        {
+            var linha = new Db(BaseDados).Query("SELECT LocalizacaoSede, MoedaBase FROM Empresas WHERE Codigo = $1", empresa);
+            if (linha.Vazia())
+                throw new Exception($"A empresa {empresa} não existe.");
+            return linha;
         }
 
         public StdBELista Consulta(string sql) => Db.Query(Db.ParaPostgreSql(sql));
@@ -372,13 +382,9 @@ namespace Interop.StdPlatBS900
     {
         public string Empresa { get; private set; }
 
-        /// <summary>
-        /// Opens the platform on a company of the register (Empresas); any other fails, as the host's does.
-        /// </summary>
         public void AbrePlataformaEmpresa(string empresa, StdBETransaccao transaccao, StdBSConfApl configuracao, EnumTipoPlataforma tipoPlataforma, string parametrosAdicionais)
         {
-            if (new Interop.ErpBS900.Db(Environment.GetEnvironmentVariable("TAXCV_DB")).Query("SELECT 1 FROM Empresas WHERE Codigo = $1", empresa).Vazia())
-                throw new Exception($"A empresa {empresa} não existe.");
+            Interop.ErpBS900.ErpBS.DaEmpresa(empresa);
             Empresa = empresa;
         }
     }
