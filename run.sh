@@ -18,8 +18,13 @@ if ! [ -f "$PGDATA/PG_VERSION" ]; then
     mkdir -p "$PGDATA" && { [ "$(id -u)" != 0 ] || chown postgres "$PGDATA"; }
     as_pg $PGBIN/initdb -D "$PGDATA" -U postgres --auth=trust >/dev/null
 fi
-as_pg $PGBIN/pg_ctl -D "$PGDATA" status >/dev/null 2>&1 ||
+ready() { $PGBIN/pg_isready -q -h 127.0.0.1 -p $PORT; }
+pid=$(head -1 "$PGDATA/postmaster.pid" 2>/dev/null || true)
+while ! ready && [ "$(cat /proc/${pid:-0}/comm 2>/dev/null)" = postgres ]; do sleep 1; done  # a server starting or stopping
+if ! ready; then
+    rm -f "$PGDATA/postmaster.pid" /tmp/.s.PGSQL.$PORT.lock  # left by a server that is gone
     as_pg $PGBIN/pg_ctl -D "$PGDATA" -l "$PGDATA/server.log" -o "-h 127.0.0.1 -p $PORT -k /tmp" -w start >/dev/null
+fi
 
 case "${1:-}" in
 test)
