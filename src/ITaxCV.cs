@@ -17,32 +17,32 @@ namespace Drarotro.TaxCV
         /// <summary>
         /// Plataforma de Bussiness da instância atual
         /// </summary>
-        [System.Runtime.InteropServices.DispId((int)(1))]
-        Interop.ErpBS900.ErpBS BusinessPlatform { get; set; }
+        [DispId(1)]
+        ErpBS BusinessPlatform { get; set; }
 
         /// <summary>
         /// Plataforma Std da instância atual
         /// </summary>  
-        [System.Runtime.InteropServices.DispId((int)(2))]
-        Interop.StdPlatBS900.StdPlatBS Platform { get; set; }
+        [DispId(2)]
+        StdPlatBS Platform { get; set; }
 
         /// <summary>
         /// GetSet de utilização do modo ClientSecret na comunicação com o
         /// serviço de Validação e Certificação de Faturação de Cabo Verde
         /// </summary>      
-        [System.Runtime.InteropServices.DispId((int)(26))]
+        [DispId(26)]
         string CVTaxAutority_ClientSecret { get; set; }
 
         /// <summary>
         /// Verifica se o serviço de autenticação está disponível
         /// </summary>
-        [System.Runtime.InteropServices.DispId((int)(3))]
+        [DispId(3)]
         bool ServiceAuthenticated();
         
         /// <summary>
         /// Verifica os tokens de autenticação
         /// </summary>
-        [System.Runtime.InteropServices.DispId((int)(4))]
+        [DispId(4)]
         bool CheckTokens();
 
         /// <summary>
@@ -51,14 +51,14 @@ namespace Drarotro.TaxCV
         /// <remarks>
         /// Proxy será considerado para comunicação com serviços Cloud, Microserviços Navigator e de Certificação de Faturação
         /// </remarks>
-        [System.Runtime.InteropServices.DispId((int)(5))]
+        [DispId(5)]
         bool UseProxy { get; set; }
 
-        #region Maquinas Fiscais [6-10, 25]  
+        #region Maquinas Fiscais [6-10, 24-25]  
         /// <summary>
         /// Consultar quantidade de series de uma série LED num determinado módulo
         /// </summary>
-        [System.Runtime.InteropServices.DispId((int)(6))]
+        [DispId(6)]
         int SeriesMaquinasFiscaisDaLED(string modulo, string tipoDocumento, string codigo);
 
         /// <summary>
@@ -70,31 +70,31 @@ namespace Drarotro.TaxCV
         /// <summary>
         /// Método ainda em uso pela Package (TAT)
         /// </summary>
-        [System.Runtime.InteropServices.DispId((int)(7))]
+        [DispId(7)]
         bool SeriesMaquinasFiscaisExisteSerieLEDRegistada(string id, string TipoDocumento, string Codigo, int LED);
 
         /// <summary>
         /// Validar se a Série  é única
         /// </summary>
-        [System.Runtime.InteropServices.DispId((int)(8))]
+        [DispId(8)]
         bool SeriesMaquinasFiscaisExisteSerieLED(string Codigo, int LED);
 
         /// <summary>
         /// Método que  é utilizado pelas Regras de Negócio na introdução de séries
         /// </summary>
-        [System.Runtime.InteropServices.DispId((int)(9))]
+        [DispId(9)]
         bool SeriesMaquinasFiscaisExiste(string Codigo);
 
         /// <summary>
         /// Obter os locais de emissão de uma conta bancária através da consulta aos serviços da autoridade tributária
         /// </summary>       
-        [System.Runtime.InteropServices.DispId((int)(10))]
+        [DispId(10)]
         GcpBESeriesMaquinasFiscais SeriesMaquinasFiscaisDevolveLocaisEmissaoCaboVerdeWS();
 
         /// <summary>
         /// utilizado na criação da série
         /// </summary>
-        [System.Runtime.InteropServices.DispId((int)(24))]
+        [DispId(24)]
         string SeriesMaquinasFiscaisDaValorAtributo(string Codigo, int LED, string strAtributo);
         #endregion
 
@@ -102,43 +102,43 @@ namespace Drarotro.TaxCV
         /// <summary>
         /// Existem documentos certificados por tipo de documento e serie?
         /// </summary>
-        [System.Runtime.InteropServices.DispId((int)(11))]
+        [DispId(11)]
         bool TabVendasExistemDocumentosCertificados(string TipoDoc, string Serie);
 
         /// <summary>
         /// Cancelar o numerador de um documento de venda certificado
         /// </summary>      
-        [System.Runtime.InteropServices.DispId((int)(12))]
+        [DispId(12)]
         bool VendasCancelarNumeradorDocumentoATCaboVerde(string ID, string motivo, string observacoes, ref string strAvisos);
 
         /// <summary>
         /// Deve ser utilizado antes de tornar operacional uma série certificada ANTERIOR À COMUNICAÇÃO DO SEU TERMO
         /// </summary>    
-        [System.Runtime.InteropServices.DispId((int)(13))]
+        [DispId(13)]
         bool VendasReenviarDocumentoATCaboVerde(GcpBEDocumentoVenda DocumentoVenda, string Motivo, string DescricaoMotivo, ref string Avisos, GcpBETabVenda TabVendas = null);
 
         /// <summary>
         /// Cancelar um documento de venda certificado
         /// </summary>   
-        [System.Runtime.InteropServices.DispId((int)(14))]
+        [DispId(14)]
         bool VendasCancelarDocumentoATCaboVerde(string ID, string motivo, string observacoes, ref string strAvisos);
 
         /// <summary>
         /// Método que cria a String XML do documento a ser enviado para as Finanças
         /// </summary>
-        [System.Runtime.InteropServices.DispId((int)(15))]
+        [DispId(15)]
         string VendasDaXMLDocumentoATCaboVerde(GcpBEDocumentoVenda DocumentoVenda);
 
         /// <summary>
         /// Efectua o registo do Documento nas Finanças
         /// </summary>
-        [System.Runtime.InteropServices.DispId((int)(16))]
+        [DispId(16)]
         bool VendasRegistarDocumentoATCaboVerde(GcpBEDocumentoVenda DocumentoVenda, string Motivo, string DescricaoMotivo, bool reenvio, ref string Erros, GcpBETabVenda TabVendas = null);
 
         /// <summary>
         /// Documento DeveSerLancadoMaquinasFiscaisCaboVerde
         /// </summary>        
-        [System.Runtime.InteropServices.DispId((int)(17))]
+        [DispId(17)]
         bool VendasValidaEdicaoDocumentoMaquinasFiscais(string ID);
         #endregion
 
@@ -146,7 +146,7 @@ namespace Drarotro.TaxCV
         /// <summary>
         /// Cancelar o numerador do documento de Liquidação
         /// </summary>
-        [System.Runtime.InteropServices.DispId((int)(18))]
+        [DispId(18)]
         bool LiquidacoesCancelarNumeradorDocumentoATCaboVerde(string filial, string tipoDocumento, string serie, int numeroDocumento, string motivoAnulacao, string descricaoMotivo, ref string avisos);
 
         /// <summary>
@@ -158,25 +158,25 @@ namespace Drarotro.TaxCV
         /// <summary>
         /// Carregar dados no objecto GcpBELinhasLiqDetalhe
         /// </summary>   
-        [System.Runtime.InteropServices.DispId((int)(20))]
+        [DispId(20)]
         GcpBELinhasLiqDetalhe LiquidacoesCarregaDadosDetalhe(string strModulo, string strFilial, string strTipoDoc, string strSerie, int lngNumDoc, string IdLinhaDoc, string MoedaLiquidacao, double dblCambioActual = -1, double dblCambioEsp = -1);
 
         /// <summary>
         /// Dá o XML para envio do documento de Liquidação para a AT
         /// </summary>     
-        [System.Runtime.InteropServices.DispId((int)(21))]
+        [DispId(21)]
         string LiquidacoesDaXMLDocumentoATCaboVerde(GcpBEDocumentoLiq document);
 
         /// <summary>
         /// Registo do documento de Liquidação
         /// </summary>
-        [System.Runtime.InteropServices.DispId((int)(22))]
+        [DispId(22)]
         bool LiquidacoesRegistarDocumentoATCaboVerde(GcpBEDocumentoLiq DocumentoLiq, string Motivo, string DescricaoMotivo, ref string Avisos);
 
         /// <summary>
         /// Permite validar a actualização dos Doc. de Liquidação (validar editar e pagar) em Cabo Verde, verificando também os documentos no registo
         /// </summary>    
-        [System.Runtime.InteropServices.DispId((int)(23))]
+        [DispId(23)]
         bool LiquidacoesValidaActualizacaoCaboVerde(GcpBEDocumentoLiq DocumentoLiq, ref string StrErro, bool ViaRegisto = false);
 
         #endregion       
@@ -184,7 +184,7 @@ namespace Drarotro.TaxCV
         /// <summary>
         /// Obtém o nome fiscal de um contribuinte
         /// </summary>
-        [System.Runtime.InteropServices.DispId((int)(27))]
+        [DispId(27)]
         string DaNomeFiscal(int taxId, string name = "", string type = "");
     }
 }

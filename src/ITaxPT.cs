@@ -144,7 +144,7 @@ namespace Drarotro.TaxCV
         bool ValidateXMLGeneration(string documentType, string documentEntity, ref string message);
 
         /// <summary>
-        /// This uses DispId 20 here, while its counterpart in ITaxCV uses 25. The numbers belong to
+        /// This uses DispId 20 here, while its counterpart in ITaxCV uses 26. The numbers belong to
         /// each interface separately.
         /// </summary>
         [DispId(20)]
