@@ -18,8 +18,6 @@ namespace Drarotro.TaxCV
 {
     public partial class TaxPT : ITaxPT, IDisposable
     {
-        #region NovoComportamento
-
         #region Métodos privados
 
         #region Séries
@@ -31,10 +29,9 @@ namespace Drarotro.TaxCV
         /// code and resetting tipoComunicacao from the authority's state. Throws when
         /// ValidaComunicacao refuses the module.
         /// </summary>
-        private string ComunicaAtivacaoSerie(ref Interop.GcpBE900.GcpBESerieComunicacao objSerieComunicacao, ref EnumTipoComunicacao tipoComunicacao)
+        private string ComunicaAtivacaoSerie(ref GcpBESerieComunicacao objSerieComunicacao, ref EnumTipoComunicacao tipoComunicacao)
         {
             var objProxyDRAROTRO = ProxyHelper.ObtemDadosProxyDRAROTRO(BusinessPlatform);
-            string retValue;
             // The using block disposes the shared TaxAuthorityPortugal manager when the method
             // ends, including when it throws.
             using (TaxAuthorityPortugalManager mgr = TaxAuthorityPortugal)
@@ -45,45 +42,44 @@ namespace Drarotro.TaxCV
                 mgr.ProxyUserDomain = objProxyDRAROTRO.DominioProxy;
                 mgr.ProxyUserName = objProxyDRAROTRO.UtilizadorProxy;
                 mgr.ProxyUserPassword = objProxyDRAROTRO.PasswordProxy;
-                var objSeries = new Drarotro.Lithium.TaxAuthority.Portugal.Client.Rest.Models.RegisterSeriesRequest();
+                var request = new RegisterSeriesRequest();
                 var tipoDocumento = DaTipoDocumentoSerie(objSerieComunicacao.Modulo, objSerieComunicacao.Documento);
                 // Enum.Parse throws if DaTipoDocumentoSerie returns a name not defined in
                 // SeriesDocumentType.
-                objSeries.DocumentType = (Drarotro.Lithium.TaxAuthority.Portugal.Client.Rest.Models.SeriesDocumentType)Enum.Parse(typeof(Drarotro.Lithium.TaxAuthority.Portugal.Client.Rest.Models.SeriesDocumentType), tipoDocumento);
-                objSeries.Id = DaIdSerie(objSerieComunicacao.Documento, objSerieComunicacao.Serie);
+                request.DocumentType = (SeriesDocumentType)Enum.Parse(typeof(SeriesDocumentType), tipoDocumento);
+                request.Id = DaIdSerie(objSerieComunicacao.Documento, objSerieComunicacao.Serie);
                 // Must follow the DocumentType assignment, since the class is derived from it.
-                objSeries.DocumentClass = DaClasseDocumentoSerie(objSeries.DocumentType);
+                request.DocumentClass = DaClasseDocumentoSerie(request.DocumentType);
                 var dadosSerie = BusinessPlatform.Comercial.Series.DaValorAtributos(objSerieComunicacao.Modulo, objSerieComunicacao.Documento, objSerieComunicacao.Serie, "DataInicial", "Numerador", "Origem");
-                dynamic startDate = BusinessPlatform.DSO.Plat.Utils.FData(dadosSerie["DataInicial"].Valor);
-                dynamic startNumber = BusinessPlatform.DSO.Plat.Utils.FLng(dadosSerie["Numerador"].Valor);
-                dynamic typeDate = BusinessPlatform.DSO.Plat.Utils.FLng(dadosSerie["Origem"].Valor);
+                DateTime startDate = BusinessPlatform.DSO.Plat.Utils.FData(dadosSerie["DataInicial"].Valor);
+                int startNumber = BusinessPlatform.DSO.Plat.Utils.FLng(dadosSerie["Numerador"].Valor);
+                int origem = BusinessPlatform.DSO.Plat.Utils.FLng(dadosSerie["Origem"].Valor);
                 // A start date in the past is moved to the current moment. A start date already in
                 // the future is kept.
-                objSeries.StartDate = startDate < DateTime.Now ? DateTime.Now : startDate;
+                request.StartDate = startDate < DateTime.Now ? DateTime.Now : startDate;
                 // A numerator of 0 is sent as 1, so a series with numerator 0 starts at 1 and one
                 // with 57 starts at 57.
-                objSeries.StartNumber = BusinessPlatform.DSO.Plat.Utils.FLng(startNumber == 0 ? 1 : startNumber);
+                request.StartNumber = startNumber == 0 ? 1 : startNumber;
                 // Origin 0 maps to Manual, and 2 or 3 to SelfBilling. Any other origin leaves Type
                 // at its default value.
-                switch (typeDate)
+                switch (origem)
                 {
                     case 0:
-                        objSeries.Type = Drarotro.Lithium.TaxAuthority.Portugal.Client.Rest.Models.SeriesType.Manual;
+                        request.Type = SeriesType.Manual;
                         break;
                     case 2:
                     case 3:
-                        objSeries.Type = Drarotro.Lithium.TaxAuthority.Portugal.Client.Rest.Models.SeriesType.SelfBilling;
+                        request.Type = SeriesType.SelfBilling;
                         break;
                 }
-                objSeries.CertificationNumber = BusinessPlatform.Comercial.SaftExportacoes.DaIDCertificadoActual();
+                request.CertificationNumber = BusinessPlatform.Comercial.SaftExportacoes.DaIDCertificadoActual();
                 SetManagerCredentialsSeries(mgr);
                 string retorno = string.Empty;
                 if (ValidaComunicacao(objSerieComunicacao.Modulo, ref retorno))
                 {
                     // Blocks synchronously on the async call. ConfigureAwait(false) keeps the
                     // continuation off the caller's synchronization context.
-                    var createSeriesTask = mgr.RegisterSeriesAsync(objSeries).ConfigureAwait(false).GetAwaiter();
-                    var createSeriesResponse = createSeriesTask.GetResult();
+                    var createSeriesResponse = mgr.RegisterSeriesAsync(request).ConfigureAwait(false).GetAwaiter().GetResult();
                     // The communication date is stamped after every send, whether the authority
                     // accepts or rejects it.
                     objSerieComunicacao.Data = DateTime.Now;
@@ -95,25 +91,25 @@ namespace Drarotro.TaxCV
                         // authority instead of failing.
                         if (createSeriesResponse.Result.ResultStates.Any(x => x.ReturnCode.Equals("4001")))
                         {
-                            var createSearchSeriesResponse = DaDadosSerieAT(objSerieComunicacao, false);
+                            var resultSeries = DaDadosSerieAT(objSerieComunicacao, false);
 
-                            if (createSearchSeriesResponse.ResultStates.Any(x => x.ReturnCode.Equals("0")))
+                            if (resultSeries.ResultStates.Any(x => x.ReturnCode.Equals("0")))
                             {
                                 // Only the first entry of SeriesList is read. The search is
                                 // assumed to return the one matching series.
-                                if (createSearchSeriesResponse.SeriesList[0].State == Drarotro.Lithium.TaxAuthority.Portugal.Client.Rest.Models.SeriesState.Approved)
+                                if (resultSeries.SeriesList[0].State == SeriesState.Approved)
                                 {
-                                    objSerieComunicacao.CodigoAT = createSearchSeriesResponse.SeriesList[0].ValidationCode;
+                                    objSerieComunicacao.CodigoAT = resultSeries.SeriesList[0].ValidationCode;
                                     tipoComunicacao = EnumTipoComunicacao.Ativacao;
                                 }
-                                else if (createSearchSeriesResponse.SeriesList[0].State == Drarotro.Lithium.TaxAuthority.Portugal.Client.Rest.Models.SeriesState.ToCancel)
+                                else if (resultSeries.SeriesList[0].State == SeriesState.ToCancel)
                                 {
-                                    objSerieComunicacao.CodigoAT = createSearchSeriesResponse.SeriesList[0].ValidationCode;
+                                    objSerieComunicacao.CodigoAT = resultSeries.SeriesList[0].ValidationCode;
                                     tipoComunicacao = EnumTipoComunicacao.Anulacao;
                                 }
-                                else if (createSearchSeriesResponse.SeriesList[0].State == Drarotro.Lithium.TaxAuthority.Portugal.Client.Rest.Models.SeriesState.ToClose)
+                                else if (resultSeries.SeriesList[0].State == SeriesState.ToClose)
                                 {
-                                    objSerieComunicacao.CodigoAT = createSearchSeriesResponse.SeriesList[0].ValidationCode;
+                                    objSerieComunicacao.CodigoAT = resultSeries.SeriesList[0].ValidationCode;
                                     tipoComunicacao = EnumTipoComunicacao.Finalizacao;
                                 }
                                 // In any other state the code and tipoComunicacao are left
@@ -140,7 +136,7 @@ namespace Drarotro.TaxCV
                         objSerieComunicacao.CodigoAT = createSeriesResponse.Result.Series.ValidationCode;
                         // Stores the start number actually sent, which may be the substituted 1 or
                         // a value that differs from the local numerator.
-                        objSerieComunicacao.NumeradorInicial = objSeries.StartNumber;
+                        objSerieComunicacao.NumeradorInicial = request.StartNumber;
                         retorno = "";
                     }
                     return retorno;
@@ -148,8 +144,6 @@ namespace Drarotro.TaxCV
                 throw new Exception($"_BasBSTransacoesSeries.ComunicaAtivacaoSerie {retorno}");
             }
         }
-
-        #endregion
 
         #endregion
 
