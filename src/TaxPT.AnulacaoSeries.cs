@@ -8,10 +8,8 @@ namespace Drarotro.TaxCV
     using Drarotro.MicroServices.Base.Helpers;
     using Interop.StdBE900;
     using Interop.GcpBE900;
-    using Interop.IGcpBS900;
     using Interop.TteBE900;
-
-    using MicroServices = Drarotro.MicroServices.Base;
+    using Drarotro.Lithium.TaxAuthority.Portugal.Client.Rest.Models;
 
     #endregion Usings
 
@@ -19,7 +17,7 @@ namespace Drarotro.TaxCV
     {
         private bool ValidaAnulacaoSerie(string Modulo, string Documento, string Serie, int NumeradorInicial, double NumeradorSerie, ref string Avisos)
         {
-            StdBECampos SeriesCampos = ((IGcpBSSeries)this.BusinessPlatform.Comercial.Series).DaValorAtributos(Modulo, Documento, Serie, "EstadoComunicacao", "NumeradorComunicacao");
+            StdBECampos SeriesCampos = this.BusinessPlatform.Comercial.Series.DaValorAtributos(Modulo, Documento, Serie, "EstadoComunicacao", "NumeradorComunicacao");
 
             if (SeriesCampos == null)
             {
@@ -29,7 +27,6 @@ namespace Drarotro.TaxCV
             }
 
             EnumEstadoComunicacao EstadoSerie = (EnumEstadoComunicacao)BusinessPlatform.DSO.Plat.Utils.FLng(SeriesCampos["EstadoComunicacao"].Valor);
-            int NumeradorSeries = BusinessPlatform.DSO.Plat.Utils.FLng(SeriesCampos["NumeradorComunicacao"].Valor);
 
             if (LocalizacaoActualPortugal && ValidaModulosSuportados(Modulo))
             {
@@ -191,7 +188,7 @@ namespace Drarotro.TaxCV
 
                 // The using block disposes the manager taken from TaxAuthorityPortugal once this
                 // request ends.
-                using (MicroServices.TaxAuthorityPortugalManager manager = this.TaxAuthorityPortugal)
+                using (TaxAuthorityPortugalManager manager = this.TaxAuthorityPortugal)
                 {
                     manager.Platform = this.Platform;
                     manager.ProxyServer = proxy.ServidorProxy;
@@ -200,23 +197,23 @@ namespace Drarotro.TaxCV
                     manager.ProxyUserName = proxy.UtilizadorProxy;
                     manager.ProxyUserPassword = proxy.PasswordProxy;
 
-                    var Request = new Drarotro.Lithium.TaxAuthority.Portugal.Client.Rest.Models.UnregisterSeriesRequest();
+                    var Request = new UnregisterSeriesRequest();
 
                     // Enum.Parse throws if the type returned by DaTipoDocumentoSerie is not a
                     // SeriesDocumentType name.
-                    Request.DocumentType = (Drarotro.Lithium.TaxAuthority.Portugal.Client.Rest.Models.SeriesDocumentType)Enum.Parse(typeof(Drarotro.Lithium.TaxAuthority.Portugal.Client.Rest.Models.SeriesDocumentType), DaTipoDocumentoSerie(objSerieComunicacao.Modulo, objSerieComunicacao.Documento));
+                    Request.DocumentType = (SeriesDocumentType)Enum.Parse(typeof(SeriesDocumentType), DaTipoDocumentoSerie(objSerieComunicacao.Modulo, objSerieComunicacao.Documento));
                     Request.Id = DaIdSerie(objSerieComunicacao.Documento, objSerieComunicacao.Serie);
                     // The document class is derived from the document type, so that type must be
                     // set first.
                     Request.DocumentClass = this.DaClasseDocumentoSerie(Request.DocumentType);
 
-                    string Origin = BusinessPlatform.DSO.Plat.Utils.FStr(BusinessPlatform.Comercial.Series.DaValorAtributo(objSerieComunicacao.Modulo, objSerieComunicacao.Documento, objSerieComunicacao.Serie, "CodigoFiscal"));
+                    string codigoFiscal = BusinessPlatform.DSO.Plat.Utils.FStr(BusinessPlatform.Comercial.Series.DaValorAtributo(objSerieComunicacao.Modulo, objSerieComunicacao.Documento, objSerieComunicacao.Serie, "CodigoFiscal"));
 
-                    Request.Reason = Drarotro.Lithium.TaxAuthority.Portugal.Client.Rest.Models.SeriesStateReason.OTHER;
+                    Request.Reason = SeriesStateReason.OTHER;
                     Request.NonEmissionDeclaration = decNaoEmissao;
                     // Sends the fiscal code stored on the series when it was communicated as the
                     // validation code of the series being cancelled.
-                    Request.ValidationCode = Origin;
+                    Request.ValidationCode = codigoFiscal;
 
                     this.SetManagerCredentialsSeries(manager);
 
@@ -226,9 +223,7 @@ namespace Drarotro.TaxCV
                     {
                         // Waits synchronously for the asynchronous call; ConfigureAwait(false)
                         // keeps the continuation off the calling context.
-                        var task = manager.UnregisterSeriesAsync(Request).ConfigureAwait(false);
-                        var awaiter = task.GetAwaiter();
-                        var res = awaiter.GetResult();
+                        var res = manager.UnregisterSeriesAsync(Request).ConfigureAwait(false).GetAwaiter().GetResult();
 
                         objSerieComunicacao.Data = DateTime.Now;
 
