@@ -51,7 +51,7 @@ namespace Drarotro.TaxCV
                 request.Justification = "";
                 // A counter of 0 is sent as 1, so a series with no numbered documents still
                 // carries a last number, e.g. 0 becomes 1 and 57 stays 57.
-                request.LastNumber = BusinessPlatform.DSO.Plat.Utils.FLng(ultNumero == 0 ? 1 : ultNumero);
+                request.LastNumber = ultNumero == 0 ? 1 : ultNumero;
                 request.ValidationCode = codigoVal;
 
                 SetManagerCredentialsSeries(taxAuthorityPortugal);

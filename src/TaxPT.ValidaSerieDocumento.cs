@@ -1,4 +1,5 @@
 using System;
+using Interop.GcpBE900;
 using Interop.StdBE900;
 using Drarotro.TaxCV.Properties;
 
@@ -13,7 +14,7 @@ namespace Drarotro.TaxCV
         {
             // Only Portuguese-localised companies flagged "EmpresaProdutiva" are checked; for
             // every other company the method returns true without reading any series.
-            if (!LocalizacaoActualPortugal || !((dynamic)BusinessPlatform.DSO.Plat.Administrador.NovoMotorAdm).Empresas.DaValorAtributo(BusinessPlatform.Contexto.CodEmp, "EmpresaProdutiva"))
+            if (!LocalizacaoActualPortugal || !BusinessPlatform.DSO.Plat.Administrador.NovoMotorAdm.Empresas.DaValorAtributo(BusinessPlatform.Contexto.CodEmp, "EmpresaProdutiva"))
                 return true;
 
             StdBECampos lo_CamposBEAtributos;
@@ -32,10 +33,10 @@ namespace Drarotro.TaxCV
                     // from 1; any other purchase type passes.
                     if ((BusinessPlatform.DSO.Plat.Utils.FStr(lo_CamposBEAtributosTipoDoc.get_Item("TipoDocumento").Valor) == "4" &&
                          BusinessPlatform.DSO.Plat.Utils.FBool(lo_CamposBEAtributos.get_Item("AutoFacturacao").Valor) &&
-                         BusinessPlatform.DSO.Plat.Utils.FLng(lo_CamposBEAtributos.get_Item("EstadoComunicacao").Valor) != 1) ||
+                         (EnumEstadoComunicacao)BusinessPlatform.DSO.Plat.Utils.FLng(lo_CamposBEAtributos.get_Item("EstadoComunicacao").Valor) != EnumEstadoComunicacao.Ativa) ||
                         (BusinessPlatform.DSO.Plat.Utils.FStr(lo_CamposBEAtributosTipoDoc.get_Item("TipoDocumento").Valor) == "3" &&
                          BusinessPlatform.DSO.Plat.Utils.FBool(lo_CamposBEAtributosTipoDoc.get_Item("BensCirculacao").Valor) &&
-                         BusinessPlatform.DSO.Plat.Utils.FLng(lo_CamposBEAtributos.get_Item("EstadoComunicacao").Valor) != 1))
+                         (EnumEstadoComunicacao)BusinessPlatform.DSO.Plat.Utils.FLng(lo_CamposBEAtributos.get_Item("EstadoComunicacao").Valor) != EnumEstadoComunicacao.Ativa))
                     {
                         throw new Exception(BusinessPlatform.DSO.Plat.Strings.Formata(Resources.RES_SerieNaoAtivaAT, new object[] { tipoDocumento, serie }));
                     }
@@ -49,7 +50,7 @@ namespace Drarotro.TaxCV
                     // non-empty SAFTTipoDocumento and a series whose EstadoComunicacao is not 1.
                     if (BusinessPlatform.DSO.Plat.Utils.FStr(lo_CamposBEAtributosTipoDocCC.get_Item("TipoDocumento").Valor) == "3" &&
                         !string.IsNullOrEmpty(lo_CamposBEAtributosTipoDocCC.get_Item("SAFTTipoDocumento").Valor) &&
-                        BusinessPlatform.DSO.Plat.Utils.FLng(lo_CamposBEAtributos.get_Item("EstadoComunicacao").Valor) != 1)
+                        (EnumEstadoComunicacao)BusinessPlatform.DSO.Plat.Utils.FLng(lo_CamposBEAtributos.get_Item("EstadoComunicacao").Valor) != EnumEstadoComunicacao.Ativa)
                     {
                         throw new Exception(BusinessPlatform.DSO.Plat.Strings.Formata(Resources.RES_SerieNaoAtivaAT, new object[] { tipoDocumento, serie }));
                     }
@@ -59,7 +60,7 @@ namespace Drarotro.TaxCV
                     if (BusinessPlatform.DSO.Plat.Utils.FInt(lo_CamposBEAtributos.get_Item("Origem").Valor) == 1) return true;
                     // Internal sales series are accepted whatever their communication state; any
                     // other sales series needs EstadoComunicacao 1.
-                    if (!BusinessPlatform.DSO.Plat.Utils.FBool(lo_CamposBEAtributos.get_Item("Interna").Valor) && BusinessPlatform.DSO.Plat.Utils.FLng(lo_CamposBEAtributos.get_Item("EstadoComunicacao").Valor) != 1) throw new Exception(BusinessPlatform.DSO.Plat.Strings.Formata(Resources.RES_SerieNaoAtivaAT, new object[] { tipoDocumento, serie }));
+                    if (!BusinessPlatform.DSO.Plat.Utils.FBool(lo_CamposBEAtributos.get_Item("Interna").Valor) && (EnumEstadoComunicacao)BusinessPlatform.DSO.Plat.Utils.FLng(lo_CamposBEAtributos.get_Item("EstadoComunicacao").Valor) != EnumEstadoComunicacao.Ativa) throw new Exception(BusinessPlatform.DSO.Plat.Strings.Formata(Resources.RES_SerieNaoAtivaAT, new object[] { tipoDocumento, serie }));
                     break;
             }
             // Any modulo other than "C", "M" or "V" falls through to here, so the method never

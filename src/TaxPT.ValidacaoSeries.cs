@@ -39,7 +39,7 @@ namespace Drarotro.TaxCV
                 {
                     // For automatic reporting, any reporting state other than zero blocks
                     // activation.
-                    if (!comunicacaoManual && (EnumEstadoComunicacao) BusinessPlatform.DSO.Plat.Utils.FLng(
+                    if (!comunicacaoManual && BusinessPlatform.DSO.Plat.Utils.FLng(
                         camposSerie["EstadoComunicacao"]
                             .Valor) != 0)
                     {
