@@ -24,13 +24,11 @@ namespace Drarotro.TaxCV
             //Para ficar em Maisculas as letras das series
             codigoFiscal = codigoFiscal.ToUpper();
 
-            var listaLetrasCodigo = codigoFiscal.ToCharArray();
-
-            foreach (var letraCodigoFiscal in listaLetrasCodigo)
+            foreach (var letraCodigoFiscal in codigoFiscal)
             {
                 char caracter = letraCodigoFiscal;
                 // A copy is passed by ref so the upper-cased character is not written back into
-                // the array; the first invalid character ends the check.
+                // the code; the first invalid character ends the check.
                 if (!ValidaCaracterCodigoFiscalSerie(ref caracter))
                 {
                     return false;
@@ -135,7 +133,7 @@ namespace Drarotro.TaxCV
         }
 
         /// <summary>
-        /// Retorna as séries expiradas que em aberto
+        /// Retorna as séries expiradas que estão em aberto
         /// </summary>
         /// <returns></returns>
         public GcpBESeriesComunicacao DaSeriesExpiradasNaoFinalizadas()
@@ -143,10 +141,10 @@ namespace Drarotro.TaxCV
             var seriesExpiradas = new GcpBESeriesComunicacao();
             var plataformaERP = this.BusinessPlatform;
             Interop.StdBE900.StdBELista situacoes;
-            string parametrosSQL = "GCP_ListaSeriesComunicacaoExpiradas"; //Procedimento SQL.
+            string procedimentoSQL = "GCP_ListaSeriesComunicacaoExpiradas";
             Interop.StdBE900.StdBECampos parametros = null;
             // The stored procedure takes no parameters and returns one row per expired series.
-            situacoes = plataformaERP.ConsultaSP(ref parametrosSQL, ref parametros);
+            situacoes = plataformaERP.ConsultaSP(ref procedimentoSQL, ref parametros);
 
             if (situacoes != null && !situacoes.Vazia())
             {

@@ -10,7 +10,7 @@ namespace Drarotro.TaxCV
 {
    //------------------------------------------------------
     //-
-    //- Interface de servi?s do TaxPT
+    //- Interface de serviços do TaxPT
     //-
     //------------------------------------------------------
 	public partial class TaxPT : ITaxPT,IDisposable
@@ -180,9 +180,8 @@ namespace Drarotro.TaxCV
         {
             get
             {
-                // True for mainland Portugal, the Azores and Madeira; the leading false has no
-                // effect on the result.
-                return (false || BusinessPlatform.Contexto.LocalizacaoSede == Interop.ErpBS900.EnumLocalizacaoSede.lsPortugalCont ||
+                // True for mainland Portugal, the Azores and Madeira.
+                return (BusinessPlatform.Contexto.LocalizacaoSede == Interop.ErpBS900.EnumLocalizacaoSede.lsPortugalCont ||
                                  BusinessPlatform.Contexto.LocalizacaoSede == Interop.ErpBS900.EnumLocalizacaoSede.lsAcores ||
                                  BusinessPlatform.Contexto.LocalizacaoSede == Interop.ErpBS900.EnumLocalizacaoSede.lsMadeira);
             }

@@ -31,12 +31,12 @@ namespace Drarotro.TaxCV
         private bool disposed;
 
         /// <summary>
-        /// reference to the interenal platform
+        /// reference to the internal platform
         /// </summary>
         private StdPlatBS m_Platform;
 
         /// <summary>
-        /// reference to the interenal comunications manager
+        /// reference to the internal communications manager
         /// </summary>
         private TaxAuthorityPortugalManager m_objCertificacaoSoftwarePT = null;
 
@@ -139,7 +139,7 @@ namespace Drarotro.TaxCV
         }
 
         /// <summary>
-        /// Indica se o serviço de series series está disponivel
+        /// Indica se o serviço de séries está disponível
         /// </summary>
         public bool SeriesServiceAvailable
         {
