@@ -423,9 +423,6 @@ namespace Drarotro.TaxCV
                 return true;
             }
 
-            string strTmp = "";
-
-
             try
             {
 
@@ -445,13 +442,13 @@ namespace Drarotro.TaxCV
                     {
                         if (!reenvio)
                         {
-                            // The service result is stored but not checked; success is assumed
+                            // The service result is not checked; success is assumed
                             // unless the call throws.
-                            strTmp = CertificacaoSoftwareCV_Vendas.RegisterDocument(DocumentoVenda, Motivo, DescricaoMotivo, TabVendas);
+                            CertificacaoSoftwareCV_Vendas.RegisterDocument(DocumentoVenda, Motivo, DescricaoMotivo, TabVendas);
                         }
                         else
                         {
-                            strTmp = CertificacaoSoftwareCV_Vendas.ResendDocument(DocumentoVenda, Motivo, DescricaoMotivo, TabVendas);
+                            CertificacaoSoftwareCV_Vendas.ResendDocument(DocumentoVenda, Motivo, DescricaoMotivo, TabVendas);
                         }
                         return true;
                     }
