@@ -1,6 +1,5 @@
 using Interop.ErpBS900;
 using Interop.GcpBE900;
-using Interop.StdBE900;
 using Interop.StdPlatBS900;
 using System;
 using System.Runtime.InteropServices;

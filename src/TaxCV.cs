@@ -1,12 +1,9 @@
 using Interop.ErpBS900;
 using Interop.GcpBE900;
-using Interop.IGcpBS900;
 using Interop.StdBE900;
 using Drarotro.MicroServices.Base;
 using Drarotro.MicroServices.Base.DS;
 using Drarotro.MicroServices.Base.Helpers;
-using Drarotro.MicroServices.PayablesReceivables;
-using Drarotro.MicroServices.Sales;
 using Drarotro.TaxCV.Properties;
 using System;
 using System.Runtime.InteropServices;

@@ -1,18 +1,9 @@
 using System;
-using System.Runtime.CompilerServices;
-using Interop.StdPlatBS900;
-using Interop.ErpBS900;
 using Interop.GcpBE900;
 using Drarotro.Lithium.TaxAuthority.Portugal.Client.Rest.Models;
 using Drarotro.MicroServices.Base;
 using Drarotro.MicroServices.Base.Helpers;
-using Drarotro.MicroServices.PayablesReceivables;
-using Drarotro.MicroServices.Sales;
-using Interop.TteBE900;
 using System.Linq;
-using Interop.StdBE900;
-using Microsoft.CSharp;
-using AccountClientModel = Drarotro.Lithium.TaxAuthority.Portugal.Client.Rest.Models;
 
 namespace Drarotro.TaxCV
 {

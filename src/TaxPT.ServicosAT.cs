@@ -1,13 +1,8 @@
 namespace Drarotro.TaxCV
 {
     using Drarotro.Lithium.TaxAuthority.Portugal.Client.Rest.Models;
-    using Drarotro.MicroServices.Base;
-    using Drarotro.MicroServices.Base.Helpers;
     using System;
     using System.Linq;
-    using System.Net.Http;
-    using System.Net.Security;
-    using System.Security.Cryptography.X509Certificates;
     using Interop.GcpBE900;
 
     public partial class TaxPT : ITaxPT, IDisposable

@@ -2,8 +2,6 @@ using System;
 using System.Threading.Tasks;
 
 using Drarotro.Lithium.TaxAuthority.Portugal.Client.Rest.Models;
-using Drarotro.Lithium.TaxAuthority.Portugal.Client.Rest;
-using Drarotro.MicroServices.Base;
 
 
 namespace Drarotro.TaxCV

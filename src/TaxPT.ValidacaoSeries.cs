@@ -1,6 +1,5 @@
 using System;
 using System.Linq;
-using Interop.ErpBS900;
 using Interop.GcpBE900;
 using Interop.StdBE900;
 using Drarotro.Lithium.TaxAuthority.Portugal.Client.Rest.Models;

@@ -7,8 +7,6 @@ using Interop.ErpBS900;
 using Interop.StdBE900;
 using Interop.StdPlatBS900;
 using Drarotro.MicroServices.Base;
-using Drarotro.MicroServices.PayablesReceivables;
-using Drarotro.MicroServices.Sales;
 
 namespace Drarotro.TaxCV
 {
